@@ -1,0 +1,77 @@
+using System;
+using System.Net.Sockets;
+using System.Collections.Generic;
+//-----------
+using System.Threading;
+using vs.com.quabenex.telrerel.dci.lib.entities.post.xml;
+
+namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
+{
+    using vs.com.dalbero.evdalor.telrerel.dci.post.gate.run.cls;
+    using vs.com.dalbero.evdalor.telrerel.dci.post.stage.run;
+
+    /// <summary>
+    /// Message-Factory.
+    /// </summary>
+    class PostMessage
+    {
+        public static PostMessage Instance
+        {
+            get
+            {
+                if (m_instance == null)
+                {
+                    m_instance = new PostMessage();
+                }
+                return m_instance;
+            }
+        }
+
+        private static PostMessage m_instance;
+
+        public static AutoResetEvent ARE = new AutoResetEvent(false);
+
+        public class Message
+        {
+            public String TagID;
+            public String Json;
+            public TcpClient m_tc;
+            public vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient m_pc;
+
+            public Message(String tag, String json, TcpClient tc, vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient pc)
+            {
+                TagID = tag;
+                Json = json;
+                m_tc = tc;
+                m_pc = pc;
+            }
+        }
+
+        private Queue<Message> MessgaeQueue = new Queue<Message>();
+
+        private PostMessage()
+        {
+        }
+
+        public void putMessage(String tag, String json, PostClient pc)
+        {
+            EntryPoint.g_EP.onReceiveMessage(json, tag, pc.RemoteInfo);
+            lock (MessgaeQueue)
+            {
+                MessgaeQueue.Enqueue(new Message(tag, json, pc.TcpClient, pc));
+            }//lock.
+            ARE.Set();
+        }//putMessage()
+
+        public Message getMessage()
+        {
+            if (MessgaeQueue.Count == 0) return null;
+            else lock (MessgaeQueue)
+                {
+                    Console.WriteLine("PostMessage.GetMessage(): Queue.Count = " + MessgaeQueue.Count);
+                    return MessgaeQueue.Dequeue();
+                }//lock.
+        }
+
+    }//PostMessage
+}
