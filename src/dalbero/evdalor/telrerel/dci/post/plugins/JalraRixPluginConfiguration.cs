@@ -2,21 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Configuration;
-using vs.com.dalbero.gdsbg.telrerel.dci.ped.util;
 using vs.com.dalbero.gdsbg.telrerel.dci.post.plugin;
-using vs.com.dalbero.evdalor.telrerel.dci.post.Postings;
 using vs.com.dalbero.gdsbg.telrerel.dci.UDT;
 using vs.com.dalbero.gdsbg.telrerel.dci.post.itf;
 using vs.com.dalbero.gdsbg.telrerel.dci.ped.itf;
 using System.Data;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.dds;
 using System.Xml;
-using vs.com.dalbero.gdsbg.telrerel.dci.ped.helper;
+using vs.com.dalbero.quabenex.telrerel.dci.ped.helper;
 using vs.com.dalbero.evdalor.telrerel.dci.ped.util;
-using Spring.Context.Support;
-using Spring.Context;
-using Spring.Core.IO;
-using vs.com.dalbero.evdalor.telrerel.dci.ped.message;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using vs.com.dalbero.gdsbg.telrerel.dci.post.itf;
 using vs.com.dalbero.gdsbg.telrerel.dci.ped.itf;
 
-using vs.com.dalbero.gdsbg.telrerel.dci.ped.helper;
+using vs.com.dalbero.quabenex.telrerel.dci.ped.helper;
 using System.Data;
 using vs.com.edalbero.hzhg_itsm;
 using System.Globalization;

@@ -4,10 +4,7 @@ using System.Net.Sockets;
 using System.IO;
 using System.Collections.Generic;
 using System.Threading;
-using vs.com.automation.tda.Logger;
 using System.Data;
-using vs.com.automation.tda.cls;
-using vs.com.automation.tda;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
 {

@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 //-----------
 using System.Threading;
-using vs.com.quabenex.telrerel.dci.lib.entities.post.xml;
 
 namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
 {
