@@ -30,6 +30,7 @@ namespace Post.Tests
             Directory.CreateDirectory(Dir);
             foreach (String f in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 if (!Path.GetFileName(f).StartsWith("Post.Tests")) File.Copy(f, Path.Combine(Dir, Path.GetFileName(f)));
+            File.Copy(Path.Combine(Dir, "Post.shipped.config"), Path.Combine(Dir, "Post.exe.config"), true);
             SetAppSetting("StagePort", StagePort.ToString());
         }
 

@@ -60,15 +60,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
                     // otherwise the stored, already encrypted string is kept as is.
                     if (el_css == null || cdiEach.IsPasswordSet)
                     {
-                        if (el_css != null)
-                            cfg.ConnectionStrings.ConnectionStrings.Remove(cdiEach.ID);
                         string sCnnString = cdiEach.URL;
                         if (String.IsNullOrEmpty(sCnnString))
                         {
-                            // An empty URL skips the item, but an existing entry with that ID has
-                            // already been removed above.
+                            // An empty URL skips the item and leaves an existing entry with that ID as it is.
                             continue;
                         }
+                        if (el_css != null)
+                            cfg.ConnectionStrings.ConnectionStrings.Remove(cdiEach.ID);
                         cfg.ConnectionStrings.ConnectionStrings.Add(new ConnectionStringSettings(cdiEach.ID, sCnnString, cdiEach.Provider));
 
                           // Runs after every added entry, so the section is encrypted even if a
