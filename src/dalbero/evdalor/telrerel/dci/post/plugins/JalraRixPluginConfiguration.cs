@@ -240,10 +240,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
         /// </summary>
         public static bool addParameter(XmlNode xnParam, Dictionary<string, object> dicsoParamMap_Out, IJalraRixConfiguration ifpcDefault)
         {
-            // The action, key and value attributes must all be present; a missing one throws
-            // NullReferenceException, so the null check below never rejects anything.
-            string sAction = xnParam.Attributes["action"].InnerText;
-            string sKey = xnParam.Attributes["key"].InnerText;
+            // A node without an action or a key is skipped; the value attribute must be present.
+            string sAction = (xnParam.Attributes["action"] != null) ? xnParam.Attributes["action"].InnerText : null;
+            string sKey = (xnParam.Attributes["key"] != null) ? xnParam.Attributes["key"].InnerText : null;
             if (sAction == null || sKey == null) return false;
             object oVal = xnParam.Attributes["value"].InnerText;
             string sType = null;
