@@ -37,7 +37,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
 
         public void start()
         {
-            g_EP = this;
             String sBase = AppDomain.CurrentDomain.BaseDirectory;
             JalraRixPluginConfiguration jrpc = new JalraRixPluginConfiguration(new XMLReaderHelper(Path.Combine(sBase, ConfigurationManager.AppSettings["JalraRixXml"])));
             foreach (JalraRixPlugin jrp in jrpc.JalraRixPluginList)
@@ -57,7 +56,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
         /// <summary>
         /// sGate: "TREE_NODE|GROUP_NODE,server|client,IP,Port,CheckPeriod".
         /// </summary>
-        public ExternalGate startGate(String sGate)
+        private void startGate(String sGate)
         {
             String[] v = sGate.Split(',');
             ExternalGate eg = new ExternalGate((ExternalGate.GateType)Enum.Parse(typeof(ExternalGate.GateType), v[0].Trim()));
@@ -70,7 +69,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
             Thread thd = new Thread(eg.start);
             thd.IsBackground = true;
             thd.Start();
-            return eg;
         }
 
         public void runCommands(TextReader trInput)
