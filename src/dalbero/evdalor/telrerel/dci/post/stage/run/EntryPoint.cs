@@ -26,6 +26,8 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
         private List<IJalraRixPlugin> m_Plugins = new List<IJalraRixPlugin>();
         private List<ExternalGate> m_Gates = new List<ExternalGate>();
         private RunStage m_Stage = null;
+        /// <summary>The message log's connection string: the saved (encrypted) file is read once it has it.</summary>
+        private ConnectionStringSettings m_cssMsgLog = null;
 
         static void Main(string[] args)
         {
@@ -112,11 +114,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
         {
             try
             {
-                ConnectionStringSettings css = DCIConfigurationHelper.ProgramConfiguration.ConnectionStrings.ConnectionStrings[ConfigurationManager.AppSettings["MessageLogDB"]];
-                if (css == null) throw new ConfigurationErrorsException("no connection string " + ConfigurationManager.AppSettings["MessageLogDB"]);
-                using (DbConnection cn = DbProviderFactories.GetFactory(css.ProviderName).CreateConnection())
+                String sName = ConfigurationManager.AppSettings["MessageLogDB"];
+                if (m_cssMsgLog == null) m_cssMsgLog = DCIConfigurationHelper.ProgramConfiguration.ConnectionStrings.ConnectionStrings[sName];
+                if (m_cssMsgLog == null) throw new ConfigurationErrorsException("no connection string " + sName);
+                using (DbConnection cn = DbProviderFactories.GetFactory(m_cssMsgLog.ProviderName).CreateConnection())
                 {
-                    cn.ConnectionString = css.ConnectionString;
+                    cn.ConnectionString = m_cssMsgLog.ConnectionString;
                     cn.Open();
                     DbCommand cmd = cn.CreateCommand();
                     cmd.CommandText = "INSERT INTO msg_log (log_time, tag_id, from_info, to_info, message, msg_type) VALUES (@log_time, @tag_id, @from_info, @to_info, @message, @msg_type)";

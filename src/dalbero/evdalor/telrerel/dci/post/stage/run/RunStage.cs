@@ -122,7 +122,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
             }
         }
 
-        public bool close()
+        public void close()
         {
             m_IsStop = true;
             PostClient[] apc;
@@ -137,7 +137,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run
             PostMessage.ARE.Set();
             m_thdDispatcher.Join();
             Console.WriteLine("RunStage.close(): called.");
-            return true;
         }
     }
 }
