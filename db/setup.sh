@@ -4,12 +4,17 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ver=$(ls /etc/postgresql | sort -n | tail -1)
-# A machine copied while PostgreSQL ran keeps its pid and lock files, whose numbers may belong to other processes.
-if ! pg_isready -q -h 127.0.0.1; then
-    pgrep -x postgres >/dev/null || rm -f "/var/lib/postgresql/$ver/main/postmaster.pid" /var/run/postgresql/.s.PGSQL.*.lock
-    pg_ctlcluster "$ver" main start
-fi
-for _ in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
+# A machine copied while PostgreSQL ran keeps its pid and lock files, whose numbers may belong to other
+# processes or to a postgres that was killed and never reaped (a zombie, which still blocks a start).
+stale() { ! awk '$2 == "(postgres)" && $3 != "Z" { ok = 1 } END { exit !ok }' "/proc/$(head -1 "$1")/stat" 2>/dev/null; }
+for _ in $(seq 30); do
+    pg_isready -q -h 127.0.0.1 && break
+    for f in "/var/lib/postgresql/$ver/main/postmaster.pid" /var/run/postgresql/.s.PGSQL.*.lock; do
+        [ -f "$f" ] && stale "$f" && rm -f "$f"
+    done
+    pg_ctlcluster "$ver" main start || true
+    sleep 1
+done
 sql() { su postgres -c "psql -tAc \"$1\""; }
 [ "$(sql "SELECT 1 FROM pg_roles WHERE rolname='post'")" = 1 ] || sql "CREATE ROLE post LOGIN PASSWORD 'post'"
 [ "$(sql "SELECT 1 FROM pg_database WHERE datname='post'")" = 1 ] || sql "CREATE DATABASE post OWNER post"
