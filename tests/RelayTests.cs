@@ -65,6 +65,34 @@ namespace Post.Tests
         }
 
         [Fact]
+        public void AClientThatDropsIsClosedOnceAndItsReceivingEnds()
+        {
+            // The message log's database: a listener that answers no one, so the stage is still
+            // logging b's last frame when b drops.
+            TcpListener tlHold = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            tlHold.Start();
+            using (PostNode node = new PostNode())
+            {
+                node.EditXml("JalraRix.xml", xd => xd.SelectSingleNode("//database").InnerXml +=
+                    "<item><id>hold_db</id><provider>Npgsql</provider><url>Host=127.0.0.1;Port=" + ((System.Net.IPEndPoint)tlHold.LocalEndpoint).Port + "</url></item>");
+                node.SetAppSetting("MessageLogDB", "hold_db");
+                node.Start();
+                using (Peer a = node.Connect("1", "EndTS_001"))
+                using (Peer b = node.Connect("2", "EndTS_002"))
+                {
+                    b.Send("{\"@ADD_ACCEPT_TAG\":[{\"INTEREST_TAG_ID\":\"CELL.*\"}]}");
+                    Assert.True(node.WaitFor("tag is added"), node.Output);
+                    b.Client.LingerState = new LingerOption(true, 0);
+                    b.Client.Close(); // a reset
+                    a.Send(CELL_C001);
+                    Assert.True(node.WaitFor("PostClient.Close(): called"), node.Output); // the send to b failed
+                    tlHold.Stop();
+                    Assert.True(node.WaitFor("PostClient.runDataReceiving(): Done."), node.Output);
+                }
+            }
+        }
+
+        [Fact]
         public void FramesAreLengthPrefixedAndSignalEndAndSilence()
         {
             TcpListener tl = new TcpListener(System.Net.IPAddress.Loopback, 0);

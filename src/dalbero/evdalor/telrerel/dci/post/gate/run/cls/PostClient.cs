@@ -26,7 +26,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate.run.cls
         protected override void runDataReceiving()
         {
             Console.WriteLine("PostClient(EG).runDataReceiving(): enter.");
-            while (true)
+            while (!m_IsClosed)
             {
                 try
                 {

@@ -38,7 +38,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
         {
             get
             {
-                if (m_client == null) return "(remote is removed!)";
+                if (m_client == null || m_client.Client.RemoteEndPoint == null) return "(remote is removed!)";
                 else return m_client.Client.RemoteEndPoint.ToString();
             }
         }
@@ -117,7 +117,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
         protected virtual void runDataReceiving()
         {
             Console.WriteLine("PostClient.runDataReceiving(): enter.");
-            while (true)
+            while (!m_IsClosed)
             {
                 Console.Out.Flush();
                 try
