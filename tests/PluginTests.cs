@@ -82,7 +82,7 @@ namespace Post.Tests
                 "<item action=\"add\" key=\"Row\" type=\"jason.DataRow\" value='[{\"A\":\"7\"}]' />" +
                 "<item action=\"add\" key=\"Limit\" value=\"10\" />" +
                 "<item action=\"add\" key=\"Gone\" value=\"x\" />" +
-                "<item action=\"delete\" key=\"Gone\" value=\"\" />" +
+                "<item action=\"delete\" key=\"Gone\" />" +
                 "<item key=\"NoAction\" value=\"x\" />" +
                 "</Params></Plugin></JalraRix>");
             JalraRixPluginConfiguration jrpc = new JalraRixPluginConfiguration(new XMLReaderHelper(sPath));

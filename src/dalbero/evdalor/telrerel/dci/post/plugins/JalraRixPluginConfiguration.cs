@@ -226,11 +226,12 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
             {
                 if (m_GlobalParamMap != null) return m_GlobalParamMap;
                 int iNO = m_xmlrh.getNumberOfSubTag("//JalraRix/Plugin/Params/item");
-                m_GlobalParamMap = new Dictionary<string, object>(iNO);
+                Dictionary<string, object> dicsoParamMap = new Dictionary<string, object>(iNO);
                 for (int i = 0; i < iNO; i++)
                 {
-                    addParameter(m_xmlrh.getXmlNode("//JalraRix/Plugin/Params/item", i), m_GlobalParamMap, null);
+                    addParameter(m_xmlrh.getXmlNode("//JalraRix/Plugin/Params/item", i), dicsoParamMap, null);
                 }
+                m_GlobalParamMap = dicsoParamMap; // cached only when every item was read
                 return m_GlobalParamMap;
             }
         }
@@ -240,11 +241,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
         /// </summary>
         public static bool addParameter(XmlNode xnParam, Dictionary<string, object> dicsoParamMap_Out, IJalraRixConfiguration ifpcDefault)
         {
-            // A node without an action or a key is skipped; the value attribute must be present.
+            // A node without an action or a key is skipped; a missing value attribute is a null value.
             string sAction = (xnParam.Attributes["action"] != null) ? xnParam.Attributes["action"].InnerText : null;
             string sKey = (xnParam.Attributes["key"] != null) ? xnParam.Attributes["key"].InnerText : null;
             if (sAction == null || sKey == null) return false;
-            object oVal = xnParam.Attributes["value"].InnerText;
+            object oVal = (xnParam.Attributes["value"] != null) ? xnParam.Attributes["value"].InnerText : null;
             string sType = null;
             if (xnParam.Attributes["type"] != null) sType = xnParam.Attributes["type"].InnerText;
             if (ifpcDefault != null)//read 'global_params['SomeDefaultvalueKey']'
