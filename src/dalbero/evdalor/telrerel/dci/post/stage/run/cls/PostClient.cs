@@ -65,7 +65,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
         public void addTag(String sTag)
         {
             if (m_InterestTags.Contains(sTag)) return;
-            m_InterestTags.Add(sTag);
+            lock (m_InterestTags) m_InterestTags.Add(sTag);
         }
 
         protected TcpClient m_client = null;
@@ -95,8 +95,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
 
         public virtual void close()
         {
-            if (m_IsClosed) return; //Dummy calling is skipped.
-            m_IsClosed = true;
+            lock (this)
+            {
+                if (m_IsClosed) return; //Dummy calling is skipped.
+                m_IsClosed = true;
+            }
             Console.WriteLine("PostClient.Close(): called: remote = {0}", RemoteInfo);
             if (m_client != null)
             {
@@ -224,7 +227,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
                             return;
                         }//if:is exsited.
                     }
-                    m_InterestTags.Add(sRuleTag);
+                    lock (m_InterestTags) m_InterestTags.Add(sRuleTag);
                     Console.WriteLine("PostClient.processSysFunction(): ADD_ACCEPT_TAG: tag is added : tag = {0}", sRuleTag);
                     break;
                 case "@DEL_ACCEPT_TAG":
@@ -233,7 +236,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
                     {
                         if (m_InterestTags[i] == sRuleTag)
                         {
-                            m_InterestTags.RemoveAt(i);
+                            lock (m_InterestTags) m_InterestTags.RemoveAt(i);
                             Console.WriteLine("PostClient.processSysFunction(): DEL_ACCEPT_TAG: tag is removed : tag = {0}", sRuleTag);
                             return;
                         }//if:matchi.
@@ -261,6 +264,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
             if (m_client == null || m_client == Msg.m_tc || (Msg.m_pc != null && !Msg.m_pc.canBeForwordedTo(this))) return;
             Boolean IsSend = String.IsNullOrEmpty(Msg.TagID); //For recovring all messages.
             if (IsSend == false)
+            lock (m_InterestTags)
             {
                 for (int i = 0; i < m_InterestTags.Count; i++)
                 {

@@ -26,7 +26,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
             }
         }
 
-        private static PostMessage m_instance;
+        private static PostMessage m_instance = new PostMessage();
 
         public static AutoResetEvent ARE = new AutoResetEvent(false);
 
