@@ -129,6 +129,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate
                     pcClient.sendMessage(new PostMessage.Message(null, buff, null, null));
                     pcClient.addTagFilter("");
                     pcClient.addTag("");
+                    if (m_tmrKeepAlive != null) m_tmrKeepAlive.Dispose();
                     m_tmrKeepAlive = new Timer((oValue) =>
                     {
                         Console.WriteLine("ExternalGate.start(): sending keep-alive message...");
@@ -142,6 +143,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate
         public bool close(Boolean IsStop)
         {
             m_IsStop = IsStop; //For stopper of TcpListener.
+            if (m_tmrKeepAlive != null) m_tmrKeepAlive.Dispose();
 
             var iNum = m_ClientList.Count;
             while (iNum-- != 0) m_ClientList[iNum].close();
@@ -153,7 +155,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate
                 byte[] buf = { 0xFF, 0xFF, 0xFF, 0xFF };
                 stream.Write(buf, 0, 4);
                 tcpClient.Close();
-                if (m_tlServer != null)
+                lock (this) if (m_tlServer != null)
                 {
                     m_tlServer.Stop();
                     m_tlServer = null;
@@ -256,7 +258,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate
                     Console.WriteLine("ExternalGate.listenForClients(-): new client handling is completed.");
                 }
             }//while.
-            if (m_tlServer != null)
+            lock (this) if (m_tlServer != null)
             {
                 m_tlServer.Stop();
                 m_tlServer = null;
@@ -281,7 +283,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate
                 }//if.
                 return true;
             };//Intended naming closure.
-            m_ClientList.Add(pcNew);
+            lock (m_ClientList) m_ClientList.Add(pcNew);
             Console.WriteLine("ExternalGate.addClient(): new client is added: type = {0}", m_gt);
             RunStage.addClient(pcNew);
         }//addClient()
