@@ -95,7 +95,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
             DateTime dtNow = DateTime.Now;
             Console.WriteLine("SHZMessageClientPlugin.onReceiveMessage(): Tag = {0}, From = {1}\nMessage = {2}", sTag, sFromInfo, sMsg);
             DataSet ds_node_info = JsonHelper.getInstance().Deserialize(sMsg, typeof(DataSet)) as DataSet;
-            if (ds_node_info.Tables.Count ==0)
+            if (ds_node_info.Tables.Count ==0 || ds_node_info.Tables[0].Rows.Count == 0)
             {
                 Console.WriteLine("SHZMessageClientPlugin.onReceiveMessage(): number of records in 'sMsg' is 0 !");
                 return;
