@@ -65,7 +65,7 @@ namespace Post.Tests
         }
 
         [Fact]
-        public void AClientThatDropsIsClosedOnceAndItsReceivingEnds()
+        public void AClientThatDropsIsClosedAndItsReceivingEnds()
         {
             // The message log's database: a listener that answers no one, so the stage is still
             // logging b's last frame when b drops.
