@@ -109,7 +109,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate.run.cls
             EntryPoint.g_EP.insertMsgLog(sTag, RemoteInfo, "n/a", json, 1);
         }
 
-        public override bool canBeForwordedTo(vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient pcTarget)
+        public override bool canBeForwardedTo(vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient pcTarget)
         {
             PostClient post = pcTarget as PostClient;
             if (post == null) return true; //Target-client is server or external-gate-client as a node.

@@ -254,14 +254,14 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
             }//switch:tableName.
         }//processSysFunction()
 
-        public virtual bool canBeForwordedTo(vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient pcTarget)
+        public virtual bool canBeForwardedTo(vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient pcTarget)
         {
             return true;
         }
 
         public void sendMessage(PostMessage.Message Msg)
         {
-            if (m_client == null || m_client == Msg.m_tc || (Msg.m_pc != null && !Msg.m_pc.canBeForwordedTo(this))) return;
+            if (m_client == null || m_client == Msg.m_tc || (Msg.m_pc != null && !Msg.m_pc.canBeForwardedTo(this))) return;
             Boolean IsSend = String.IsNullOrEmpty(Msg.TagID); //For recovring all messages.
             if (IsSend == false)
             lock (m_InterestTags)

@@ -46,7 +46,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
             }
         }
 
-        private Queue<Message> MessgaeQueue = new Queue<Message>();
+        private Queue<Message> MessageQueue = new Queue<Message>();
 
         private PostMessage()
         {
@@ -55,20 +55,20 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
         public void putMessage(String tag, String json, PostClient pc)
         {
             EntryPoint.g_EP.onReceiveMessage(json, tag, pc.RemoteInfo);
-            lock (MessgaeQueue)
+            lock (MessageQueue)
             {
-                MessgaeQueue.Enqueue(new Message(tag, json, pc.TcpClient, pc));
+                MessageQueue.Enqueue(new Message(tag, json, pc.TcpClient, pc));
             }//lock.
             ARE.Set();
         }//putMessage()
 
         public Message getMessage()
         {
-            if (MessgaeQueue.Count == 0) return null;
-            else lock (MessgaeQueue)
+            if (MessageQueue.Count == 0) return null;
+            else lock (MessageQueue)
                 {
-                    Console.WriteLine("PostMessage.GetMessage(): Queue.Count = " + MessgaeQueue.Count);
-                    return MessgaeQueue.Dequeue();
+                    Console.WriteLine("PostMessage.GetMessage(): Queue.Count = " + MessageQueue.Count);
+                    return MessageQueue.Dequeue();
                 }//lock.
         }
 
