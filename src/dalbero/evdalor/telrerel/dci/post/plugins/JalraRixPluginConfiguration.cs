@@ -286,8 +286,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
                     dicsoParamMap_Out.Remove(sKey);
                     break;
             }
-            XmlAttributeCollection xac = xnParam.Attributes;
-            foreach (XmlAttribute xaEach in xac)
+            foreach (XmlAttribute xaEach in xnParam.Attributes)
             {//process sub-properties
                 if (xaEach.Name == "action" || xaEach.Name == "key" || xaEach.Name == "value")
                     continue; // 'action', 'key' & 'val' are preserved names

@@ -54,8 +54,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
                 {
                     string[] sd = to.Split('-');
                     if (sd.Length != 2) continue;
-                    ValidTimePeriod vtp = new ValidTimePeriod(sd[0], sd[1]);
-                    m_lsvtpEMail.Add(vtp);
+                    m_lsvtpEMail.Add(new ValidTimePeriod(sd[0], sd[1]));
                 }
             }
 
@@ -68,8 +67,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
                 {
                     string[] sd = to.Split('-');
                     if (sd.Length != 2) continue;
-                    ValidTimePeriod vtp = new ValidTimePeriod(sd[0], sd[1]);
-                    m_lsvtpSMS.Add(vtp);
+                    m_lsvtpSMS.Add(new ValidTimePeriod(sd[0], sd[1]));
                 }
             }
         }
@@ -102,8 +100,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.plugins
             }
             if (m_TimeIntervalToIgnoreEvents != -1)
             {
-                DataTable oTable = ds_node_info.Tables[0];
-                DataRow oDR = oTable.Rows[0];
+                DataRow oDR = ds_node_info.Tables[0].Rows[0];
                 string sThreadKeyToFilter = oDR["NODE_IP"].ToString() + "_" + oDR["NODE_CHANNEL"].ToString();
                 // The timestamp is refreshed only when an event passes, so a steady stream closer
                 // together than the interval never resets the window.
