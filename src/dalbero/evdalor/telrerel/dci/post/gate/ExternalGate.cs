@@ -153,7 +153,7 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate
                 TcpClient tcpClient = new TcpClient("127.0.0.1", m_Port);
                 NetworkStream stream = tcpClient.GetStream();
                 byte[] buf = { 0xFF, 0xFF, 0xFF, 0xFF };
-                stream.Write(buf, 0, 4);
+                stream.Write(buf, 0, buf.Length);
                 tcpClient.Close();
                 lock (this) if (m_tlServer != null)
                 {

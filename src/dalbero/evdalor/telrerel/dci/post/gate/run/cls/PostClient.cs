@@ -8,7 +8,6 @@ using System.Threading;
 namespace vs.com.dalbero.evdalor.telrerel.dci.post.gate.run.cls
 {
     using vs.com.dalbero.evdalor.telrerel.dci.post.gate;
-    using vs.com.dalbero.evdalor.telrerel.dci.post.stage.run;
     using vs.com.dalbero.quabenex.telrerel.dci.post.lib;
 
     class PostClient : vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls.PostClient

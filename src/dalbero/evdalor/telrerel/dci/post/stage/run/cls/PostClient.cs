@@ -10,8 +10,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
 {
     using vs.com.dalbero.evdalor.telrerel.dci.post.stage.run;
     using vs.com.dalbero.quabenex.telrerel.dci.post.lib;
-    using System.IO;
-    using System.Threading;
 
     class PostClient
     {
