@@ -84,6 +84,8 @@ namespace Post.Tests
                     Assert.True(node.WaitFor("tag is added"), node.Output);
                     b.Client.LingerState = new LingerOption(true, 0);
                     b.Client.Close(); // a reset
+                    node.Command("list");
+                    Assert.True(node.WaitFor("agent = EndTS_002, ip = (remote is removed!)"), node.Output);
                     a.Send(CELL_C001);
                     Assert.True(node.WaitFor("PostClient.Close(): called"), node.Output); // the send to b failed
                     tlHold.Stop();

@@ -36,8 +36,15 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
         {
             get
             {
-                if (m_client == null || m_client.Client.RemoteEndPoint == null) return "(remote is removed!)";
-                else return m_client.Client.RemoteEndPoint.ToString();
+                try
+                {
+                    if (m_client == null || m_client.Client.RemoteEndPoint == null) return "(remote is removed!)";
+                    else return m_client.Client.RemoteEndPoint.ToString();
+                }
+                catch (SocketException)
+                {
+                    return "(remote is removed!)"; //Mono: a reset socket is no longer connected.
+                }
             }
         }
 
