@@ -38,8 +38,9 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
             {
                 try
                 {
-                    if (m_client == null || m_client.Client.RemoteEndPoint == null) return "(remote is removed!)";
-                    else return m_client.Client.RemoteEndPoint.ToString();
+                    System.Net.EndPoint ep = RemoteEndPoint;
+                    if (ep == null) return "(remote is removed!)";
+                    else return ep.ToString();
                 }
                 catch (SocketException)
                 {
