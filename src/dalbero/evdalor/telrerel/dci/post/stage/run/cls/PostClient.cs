@@ -70,8 +70,11 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
 
         public void addTag(String sTag)
         {
-            if (m_InterestTags.Contains(sTag)) return;
-            lock (m_InterestTags) m_InterestTags.Add(sTag);
+            lock (m_InterestTags)
+            {
+                if (m_InterestTags.Contains(sTag)) return;
+                m_InterestTags.Add(sTag);
+            }
         }
 
         protected TcpClient m_client = null;
