@@ -18,10 +18,6 @@ namespace vs.com.dalbero.evdalor.telrerel.dci.post.stage.run.cls
         {
             get
             {
-                if (m_instance == null)
-                {
-                    m_instance = new PostMessage();
-                }
                 return m_instance;
             }
         }
